@@ -71,13 +71,14 @@ namespace BRADETO.Titan.Hosting
                 return;
             }
 
-            if (_host.IsVirtualPathAppPath(_path) && !_path.EndsWith("/", StringComparison.Ordinal))
+            bool isFolder = _path.EndsWith("/", StringComparison.Ordinal);
+            if (_host.IsVirtualPathAppPath(_path) && !isFolder)
             {
                 Respond(302, _path + "/", null);
                 return;
             }
 
-            if (_path.EndsWith("/", StringComparison.Ordinal))
+            if (isFolder)
             {
                 string folder = _host.PhysicalPath + _path.Substring(_host.NormalizedVirtualPath.Length);
                 foreach (string name in defaultFileNames)

@@ -1,5 +1,3 @@
-using System;
-
 namespace BRADETO.Titan.Hosting
 {
     /// <summary>
