@@ -147,6 +147,7 @@ namespace BRADETO.Titan.Hosting.Tests
 
         [Theory]
         [InlineData("GET /app/page.aspx?q=one HTTP/1.1\r\nHost: localhost\r\n\r\n", "HTTP/1.1 200 ", "[one|GET|]")]
+        [InlineData("GET /app/page.aspx/more HTTP/1.1\r\n\r\n", "HTTP/1.1 200 ", "[|GET|]")]
         [InlineData("GET /app/ HTTP/1.1\r\n\r\n", "HTTP/1.1 200 ", "home page")]
         [InlineData("GET /app HTTP/1.1\r\n\r\n", "HTTP/1.1 302 ", "Location: /app/\r\n")]
         [InlineData("GET /other/page.aspx HTTP/1.1\r\n\r\n", "HTTP/1.1 404 ", "")]

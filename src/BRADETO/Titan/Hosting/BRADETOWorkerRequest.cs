@@ -23,6 +23,8 @@ namespace BRADETO.Titan.Hosting
         private string _rawUrl;
         private string _protocol;
         private string _path;
+        private string _filePath;
+        private string _pathInfo;
         private string _queryString;
         private string[] _knownRequestHeaders = new string[RequestHeaderMaximum];
         private List<string[]> _unknownRequestHeaders = new List<string[]>();
@@ -91,6 +93,20 @@ namespace BRADETO.Titan.Hosting
                 }
             }
 
+            // The file path ends at the first segment that names a file; the rest is the path info.
+            int end = _path.Length;
+            int start = _host.NormalizedVirtualPath.Length;
+            for (int slash = _path.IndexOf('/', start); slash > 0; slash = _path.IndexOf('/', slash + 1))
+            {
+                if (File.Exists(_host.PhysicalPath + _path.Substring(start, slash - start)))
+                {
+                    end = slash;
+                    break;
+                }
+            }
+
+            _filePath = _path.Substring(0, end);
+            _pathInfo = _path.Substring(end);
             HttpRuntime.ProcessRequest(this);
         }
 
@@ -104,9 +120,11 @@ namespace BRADETO.Titan.Hosting
 
         public override string GetHttpVersion() { return _protocol; }
 
-        public override string GetFilePath() { return _path; }
+        public override string GetFilePath() { return _filePath; }
 
-        public override string GetFilePathTranslated() { return MapPath(_path); }
+        public override string GetFilePathTranslated() { return MapPath(_filePath); }
+
+        public override string GetPathInfo() { return _pathInfo; }
 
         public override string GetKnownRequestHeader(int index) { return _knownRequestHeaders[index]; }
 
