@@ -80,9 +80,11 @@ namespace BRADETO.Titan.Hosting
                 return;
             }
 
+            // Where the part of the path under the app's physical folder starts.
+            int start = _host.NormalizedVirtualPath.Length;
             if (isFolder)
             {
-                string folder = _host.PhysicalPath + _path.Substring(_host.NormalizedVirtualPath.Length);
+                string folder = _host.PhysicalPath + _path.Substring(start);
                 foreach (string name in defaultFileNames)
                 {
                     if (File.Exists(folder + name))
@@ -95,7 +97,6 @@ namespace BRADETO.Titan.Hosting
 
             // The file path ends at the first segment that names a file; the rest is the path info.
             int end = _path.Length;
-            int start = _host.NormalizedVirtualPath.Length;
             for (int slash = _path.IndexOf('/', start); slash > 0; slash = _path.IndexOf('/', slash + 1))
             {
                 if (File.Exists(_host.PhysicalPath + _path.Substring(start, slash - start)))
