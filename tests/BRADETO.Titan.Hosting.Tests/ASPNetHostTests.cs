@@ -129,7 +129,7 @@ namespace BRADETO.Titan.Hosting.Tests
         }
 
         [Fact]
-        public void ExecuteReportsAFailureToTheConnectionsServer()
+        public void ExecuteReportsAFailureToTheConnectionsServerAndRestarts()
         {
             ASPNetHost host = Started("recycled");
             ASPNetHost hosted = Hosted("recycled");
@@ -139,6 +139,7 @@ namespace BRADETO.Titan.Hosting.Tests
             RecordingServer server = new RecordingServer();
             Connect(host, "GET /app/page.aspx HTTP/1.1\r\n\r\n", server).Close();
             Assert.Contains("AppDomainUnloadedException", server.Logged);
+            Assert.Contains("[z|GET|]", Send(host, "GET /app/page.aspx?q=z HTTP/1.1\r\n\r\n"));
         }
 
         #endregion

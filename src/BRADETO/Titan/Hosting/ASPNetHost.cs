@@ -302,15 +302,11 @@ namespace BRADETO.Titan.Hosting
                 if (appManager != null)
                 {
                     // Shuts the application down before unloading the app domain; mHost is cleared
-                    // afterward so the next Execute starts a fresh host.
+                    // afterward, even when the application was already gone, so the next Execute
+                    // starts a fresh host.
                     appManager.ShutdownApplication(appID);
                     // Unload the AppDomain...
                     HttpRuntime.UnloadAppDomain();
-                }
-
-                if (mHost != null)
-                {
-                    mHost = null;
                 }
             }
             catch (Exception exc)
@@ -322,6 +318,11 @@ namespace BRADETO.Titan.Hosting
             }
             finally
             {
+                if (mHost != null)
+                {
+                    mHost = null;
+                }
+
                 if (server != null)
                 {                    
                 	Marshal.ReleaseComObject(serverObject);
