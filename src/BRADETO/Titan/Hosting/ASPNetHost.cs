@@ -355,10 +355,8 @@ namespace BRADETO.Titan.Hosting
 
 				if (mHost != null)
 				{
-					// Set before ProcessRequest, so true means a host was available, not that the
-					// request succeeded.
-					flag = true;
-					mHost.ProcessRequest(context);
+					// True only when the request was processed; a failure goes to the catch below.
+					flag = mHost.ProcessRequest(context);
 				}
 			}
 			catch (Exception err)
@@ -394,9 +392,10 @@ namespace BRADETO.Titan.Hosting
 			}
 			catch (Exception)
 			{
-				// Errors from processing are swallowed here and only reported through the return
-				// value, which Execute ignores.
+				// Errors from processing go on to Execute, which reports them to the connection's
+				// server and restarts the host.
 				bStatus = false;
+				throw;
 			}
 
             return bStatus;
