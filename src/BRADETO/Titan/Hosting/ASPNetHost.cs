@@ -338,7 +338,7 @@ namespace BRADETO.Titan.Hosting
         /// <returns></returns>
         public bool Execute(object context)
         {
-            ConnectionContext server = context as ConnectionContext;
+            ConnectionContext connection = context as ConnectionContext;
 
             bool flag = false;
 
@@ -361,9 +361,9 @@ namespace BRADETO.Titan.Hosting
 			}
 			catch (Exception err)
 			{
-				if(server != null)
+				if(connection != null)
 				{
-					((IServer)((IConnectionContext)server).Server).LogException(err.ToString());
+					((IServer)connection.Server).LogException(err.ToString());
 				}
 
                 // Any failure tears the application down; the next Execute then recreates it.
