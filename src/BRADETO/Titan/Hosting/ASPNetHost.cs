@@ -91,7 +91,7 @@ namespace BRADETO.Titan.Hosting
         /// <returns></returns>
         public bool IsVirtualPathAppPath(string path)
         {
-            bool flag = false;
+            bool isAppPath = false;
             try
             {
                 if (path == null)
@@ -101,13 +101,13 @@ namespace BRADETO.Titan.Hosting
                 // Lower-cased with the invariant culture to match the stored forms, so "/APP/"
                 // equals "/app/".
                 path = System.Globalization.CultureInfo.InvariantCulture.TextInfo.ToLower(path);
-                flag = (path == this._lowerCasedVirtualPath) || (path == this._lowerCasedVirtualPathWithTrailingSlash);
+                isAppPath = (path == this._lowerCasedVirtualPath) || (path == this._lowerCasedVirtualPathWithTrailingSlash);
             }
             catch (Exception)
             {
             }
 
-            return flag;
+            return isAppPath;
         }
 
         /// <summary>
@@ -340,7 +340,7 @@ namespace BRADETO.Titan.Hosting
         {
             ConnectionContext connection = context as ConnectionContext;
 
-            bool flag = false;
+            bool processed = false;
 
 			try
 			{
@@ -356,7 +356,7 @@ namespace BRADETO.Titan.Hosting
 				if (mHost != null)
 				{
 					// True only when the request was processed; a failure goes to the catch below.
-					flag = mHost.ProcessRequest(context);
+					processed = mHost.ProcessRequest(context);
 				}
 			}
 			catch (Exception err)
@@ -370,7 +370,7 @@ namespace BRADETO.Titan.Hosting
                 this.Stop(ASPNetHost.m_appId, null);
 			}
 
-            return flag;
+            return processed;
         } // end func
 
         /// <summary>
