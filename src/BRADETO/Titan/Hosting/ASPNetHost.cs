@@ -380,8 +380,6 @@ namespace BRADETO.Titan.Hosting
         /// <returns></returns>
         private bool ProcessRequest(object context)
         {
-            bool bStatus = true;
-
             // A wrapper that has an entry point for processing ASP.NET pages
             BRADETOWorkerRequest bradetoReq = new BRADETOWorkerRequest(context, this);            
 		
@@ -394,11 +392,10 @@ namespace BRADETO.Titan.Hosting
 			{
 				// Errors from processing go on to Execute, which reports them to the connection's
 				// server and restarts the host.
-				bStatus = false;
 				throw;
 			}
 
-            return bStatus;
+            return true;
         } // ProcessRequest()
         
         
