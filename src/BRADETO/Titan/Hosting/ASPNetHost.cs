@@ -186,7 +186,6 @@ namespace BRADETO.Titan.Hosting
                 this._lowerCasedVirtualPathWithTrailingSlash = this._virtualPath.EndsWith("/", StringComparison.Ordinal) ? this._virtualPath : this._virtualPath + "/";
                 this._lowerCasedVirtualPathWithTrailingSlash = System.Globalization.CultureInfo.InvariantCulture.TextInfo.ToLower(this._lowerCasedVirtualPathWithTrailingSlash);
 
-                this._physicalPath = this.PhysicalPath;
                 // HttpRuntime.AspClientScriptPhysicalPath ==> C:\WINDOWS\Microsoft.NET\Framework\v2.0.50727\ASP.NETClientFiles
                 this._physicalClientScriptPath = HttpRuntime.AspClientScriptPhysicalPath + "\\";
                 // Built from the ASP.NET client script virtual path plus "/", lower-cased, so it
